@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.Linq;
+using System.Security.Principal;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace DrariNex {
+    sealed class Options {
+        public bool AutoStart, Welcome, Portable, Uninstall, Quit, Dev;
+        public string SelfTestDir, MakeIcon;
+        public static Options Parse(string[] argv) {
+            var o = new Options();
+            for (int i = 0; i < argv.Length; i++) {
+                switch (argv[i].ToLowerInvariant()) {
+                    case "--autostart": o.AutoStart = true; break;
+                    case "--welcome": o.Welcome = true; break;
+                    case "--portable": o.Portable = true; break;
+                    case "--uninstall": o.Uninstall = true; break;
+                    case "--quit": o.Quit = true; break;
+                    case "--dev": o.Dev = o.Portable = true; break;
+                    case "--selftest": o.SelfTestDir = i + 1 < argv.Length ? argv[++i] : "selftest"; break;
+                    case "--make-icon": o.MakeIcon = i + 1 < argv.Length ? argv[++i] : "app.ico"; break;
+                }
+            }
+            return o;
+        }
+    }
+
+    static class App {
+        public const string Name = "DrariNex";
+        public const string Version = "2.0.0";
+        public static bool Dev;
+        public static string DataDir = Path.GetDirectoryName(Application.ExecutablePath);
+        public static string ExePath { get { return Application.ExecutablePath; } }
+        public static string BinDir { get { return Path.Combine(DataDir, "bin"); } }
+        public static string LogPath { get { return Path.Combine(DataDir, "gunluk.txt"); } }
+        public static string ConfigPath { get { return Path.Combine(DataDir, "ayarlar.ini"); } }
+        public static bool IsAdmin {
+            get { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
+        }
+    }
+
+    static class Program {
+        [STAThread]
+        static int Main(string[] argv) {
+            var opt = Options.Parse(argv);
+
+            if (opt.MakeIcon != null) { Theme.WriteAppIcon(opt.MakeIcon); return 0; }
+            if (opt.SelfTestDir != null) return SelfTest.Run(opt.SelfTestDir);
+            if (opt.Quit) { Instance.SignalQuit(); return 0; }
+
+            App.Dev = opt.Dev;
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+
+            if (opt.Uninstall) {
+                if (!App.IsAdmin) return Elevate(argv);
+                return Installer.RunUninstall();
+            }
+
+            bool inst = Installer.IsInstalledCopy;
+            if (!inst && !opt.Portable) {
+                if (Installer.InstalledMatchesSelf()) return Installer.LaunchInstalled();
+                if (!App.IsAdmin) return Elevate(argv);
+                return Installer.RunSetup();
+            }
+
+            if (Instance.IsRunning()) { Instance.SignalShow(); return 0; }
+
+            if (!App.IsAdmin && !opt.Dev) {
+                if (inst && Installer.TaskExists()) return Installer.LaunchInstalled(); // asla UAC sorma
+                return Elevate(argv);
+            }
+
+            using (var single = Instance.TryAcquire()) {
+                if (single == null) { Instance.SignalShow(); return 0; }
+                Log.Init(App.LogPath);
+
+                Application.ThreadException += (s, e) => Log.Write("Hata: " + e.Exception);
+                AppDomain.CurrentDomain.UnhandledException += (s, e) => Log.Write("Kritik hata: " + e.ExceptionObject);
+
+                Application.Run(new TrayApp(opt, single));
+            }
+            return 0;
+        }
+
+        static int Elevate(string[] argv) {
+            try {
+                var psi = new ProcessStartInfo(App.ExePath, string.Join(" ", argv.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)));
+                psi.UseShellExecute = true; psi.Verb = "runas"; psi.WorkingDirectory = Path.GetDirectoryName(App.ExePath);
+                Process.Start(psi);
+            } catch (System.ComponentModel.Win32Exception) { /* UAC reddedildi */ }
+            return 0;
+        }
+    }
+}
