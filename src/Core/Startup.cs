@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Principal;
@@ -95,6 +96,59 @@ namespace DrariNex {
                 Process.Start(psi);
             } catch (System.ComponentModel.Win32Exception) { /* UAC reddedildi */ }
             return 0;
+        }
+    }
+
+    // Tek kopya: Windows için adlı Mutex, ayrıca sahibinin dinlediği "DrariNex" adlı boru ("show" / "quit").
+    sealed class Instance : IDisposable {
+        const string PipeName = App.Name;
+        readonly Mutex mutex;
+        volatile bool closed;
+        NamedPipeServerStream server;
+        public event Action<string> Received;
+
+        Instance(Mutex m) {
+            mutex = m;
+            new Thread(Listen) { IsBackground = true, Name = "Instance" }.Start();
+        }
+
+        public static Instance TryAcquire() {
+            var m = new Mutex(true, App.Name, out bool created);
+            if (created) return new Instance(m);
+            m.Dispose();
+            return null;
+        }
+        public static bool IsRunning() { return Send(""); }
+        public static void SignalShow() { Send("show"); }
+        public static void SignalQuit() { Send("quit"); }
+
+        static bool Send(string msg) {
+            try {
+                using (var c = new NamedPipeClientStream(".", PipeName, PipeDirection.Out)) {
+                    c.Connect(500);
+                    var b = System.Text.Encoding.UTF8.GetBytes(msg);
+                    c.Write(b, 0, b.Length);
+                    return true;
+                }
+            } catch { return false; }
+        }
+
+        void Listen() {
+            while (!closed) {
+                try {
+                    using (server = new NamedPipeServerStream(PipeName, PipeDirection.In)) {
+                        server.WaitForConnection();
+                        string msg = new StreamReader(server).ReadToEnd();
+                        if (msg.Length > 0 && !closed) Received?.Invoke(msg);
+                    }
+                } catch { if (!closed) Thread.Sleep(200); }
+            }
+        }
+
+        public void Dispose() {
+            closed = true;
+            try { server?.Dispose(); } catch {}
+            mutex.ReleaseMutex(); mutex.Dispose();
         }
     }
 }

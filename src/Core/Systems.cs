@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Text;
+using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace DrariNex {
     static class Probe {
@@ -86,5 +88,43 @@ namespace DrariNex {
         }
 
         public static void FlushDns() { try { Native.DnsFlushResolverCache(); } catch {} }
+    }
+
+    // Windows API'leri. Çağıranın korumadığı yerde hata sessiz kalır (Mono'da user32/dwmapi yoktur).
+    static class Native {
+        public static readonly bool Win11 = Environment.OSVersion.Platform == PlatformID.Win32NT
+            && int.TryParse(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber", "") as string, out int build)
+            && build >= 22000;
+
+        [DllImport("user32.dll", EntryPoint = "ReleaseCapture")] static extern bool ReleaseCaptureApi();
+        [DllImport("user32.dll", EntryPoint = "SendMessageW")] static extern IntPtr SendMessageApi(IntPtr h, int msg, IntPtr w, IntPtr l);
+        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")] static extern bool SetForegroundWindowApi(IntPtr h);
+        [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(IntPtr h, int attr, ref int value, int size);
+        [DllImport("dnsapi.dll")] public static extern bool DnsFlushResolverCache();
+
+        public static void ReleaseCapture() { try { ReleaseCaptureApi(); } catch {} }
+        public static void SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l) { try { SendMessageApi(h, msg, w, l); } catch {} }
+        public static void SetForegroundWindow(IntPtr h) { try { SetForegroundWindowApi(h); } catch {} }
+
+        // 34 = DWMWA_BORDER_COLOR, 33 = DWMWA_WINDOW_CORNER_PREFERENCE (2 = yuvarlak); yalnızca Windows 11.
+        public static void StyleWindow(IntPtr h, Color border, int corner) {
+            if (!Win11) return;
+            try {
+                int c = border.R | border.G << 8 | border.B << 16;
+                DwmSetWindowAttribute(h, 34, ref c, 4);
+                DwmSetWindowAttribute(h, 33, ref corner, 4);
+            } catch {}
+        }
+    }
+
+    // gunluk.txt: zaman damgalı satırlar. Init'ten önce (self-test) hiçbir yere yazmaz.
+    static class Log {
+        static string path;
+        static readonly object gate = new object();
+        public static void Init(string file) { path = file; }
+        public static void Write(string line) {
+            if (path == null) return;
+            lock (gate) try { File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + line + Environment.NewLine, Encoding.UTF8); } catch {}
+        }
     }
 }
