@@ -122,24 +122,30 @@ namespace DrariNex {
         public static void SignalShow() { Send("show"); }
         public static void SignalQuit() { Send("quit"); }
 
+        // Sahibi boruyu her bağlantıdan sonra yeniden açar; arada gelen bağlantı yanıtsız kalabilir.
+        // Bu yüzden sahibin onayı (1) beklenir, gelmezse süre dolana dek yeniden denenir.
         static bool Send(string msg) {
-            try {
-                using (var c = new NamedPipeClientStream(".", PipeName, PipeDirection.Out)) {
-                    c.Connect(500);
-                    var b = System.Text.Encoding.UTF8.GetBytes(msg);
-                    c.Write(b, 0, b.Length);
-                    return true;
-                }
-            } catch { return false; }
+            for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 600; Thread.Sleep(50)) {
+                try {
+                    using (var c = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut)) {
+                        c.Connect(100);
+                        var b = System.Text.Encoding.UTF8.GetBytes(msg + "\n");
+                        c.Write(b, 0, b.Length);
+                        if (c.ReadByte() == 1) return true;
+                    }
+                } catch {}
+            }
+            return false;
         }
 
         void Listen() {
             while (!closed) {
                 try {
-                    using (server = new NamedPipeServerStream(PipeName, PipeDirection.In)) {
+                    using (server = new NamedPipeServerStream(PipeName, PipeDirection.InOut)) {
                         server.WaitForConnection();
-                        string msg = new StreamReader(server).ReadToEnd();
-                        if (msg.Length > 0 && !closed) Received?.Invoke(msg);
+                        string msg = new StreamReader(server).ReadLine();
+                        server.WriteByte(1);
+                        if (!string.IsNullOrEmpty(msg) && !closed) Received?.Invoke(msg);
                     }
                 } catch { if (!closed) Thread.Sleep(200); }
             }
