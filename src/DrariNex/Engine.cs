@@ -161,7 +161,8 @@ internal sealed class Engine
                     Log.Write("Motor çalışmıyor, yeniden başlatılıyor");
                     Launch();
                 }
-            int ms = Probe.HttpAll(cfg.CheckUrls, ProbeMs);
+            // Tüm yöntemler denendikten sonraki deneme doğrudan onarımdır.
+            int ms = Health == Health.Blocked && cfg.AutoRepair ? -1 : Probe.HttpAll(cfg.CheckUrls, ProbeMs);
             if (gen != run) return;
             if (ms >= 0)
             {
