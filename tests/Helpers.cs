@@ -95,8 +95,8 @@ namespace DrariNex.Tests
         public void Dispose() => l.Stop();
     }
 
-    // TrayApp'i Program gibi kurar, tek bir WinForms iş parçacığında (Mono tek bir arayüz iş parçacığıyla
-    // güvenilirdir); Application.Run(app) yerine uygulamanın ThreadExit olayı bitişi bildirir.
+    // Tüm pencereler tek bir WinForms iş parçacığında açılır (Mono birden çoğunda güvenilmez). TrayApp Program'daki
+    // gibi kurulur; Application.Run(app) yerine uygulamanın ThreadExit olayı bitişi bildirir.
     sealed class Ui
     {
         static readonly SynchronizationContext ctx = Loop();
@@ -126,14 +126,14 @@ namespace DrariNex.Tests
             return c;
         }
 
-        public T Do<T>(Func<T> f)
+        public static T Do<T>(Func<T> f)
         {
             T r = default;
             ctx.Send(_ => r = f(), null);
             return r;
         }
 
-        public void Do(Action a) => ctx.Send(_ => a(), null);
+        public static void Do(Action a) => ctx.Send(_ => a(), null);
 
         public bool Ended(int ms = 15000) => ended.Wait(ms);
     }

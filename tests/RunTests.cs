@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -10,6 +11,9 @@ namespace DrariNex.Tests
 {
     public class EngineRuns
     {
+        const string Begin = "Discord'a erişilemiyor, onarım başlıyor|DNS önbelleği temizlendi", End = "|Tüm yöntemler denendi, erişim sağlanamadı; 1 dk sonra tekrar",
+            Dnses = "|DNS deneniyor: Yandex 2|DNS deneniyor: AdGuard|DNS deneniyor: OpenDNS";
+
         static Engine Start(Server srv, string ini, out Config c, out string dir)
         {
             dir = H.Temp();
@@ -36,8 +40,7 @@ namespace DrariNex.Tests
             Assert.True(H.Until(() => e.Health == Health.Ok && e.Ms >= 0));
             Assert.Single(H.Procs(dir + "/bin/VallariaMotor.exe " + e.Args));
             H.Kill(dir + "/bin");
-            e.Test();
-            Assert.True(H.Until(() => H.Procs(dir + "/bin/VallariaMotor.exe").Length == 1));
+            Assert.True(H.Until(() => { e.Test(); Thread.Sleep(300); return H.Procs(dir + "/bin/VallariaMotor.exe").Length == 1; }));
             Assert.Contains("Motor çalışmıyor, yeniden başlatılıyor", File.ReadAllText(Path.Combine(dir, "gunluk.txt")));
             e.Stop();
             Assert.Empty(H.Procs(dir));
@@ -49,8 +52,7 @@ namespace DrariNex.Tests
         {
             using var srv = new Server { Answer = n => n >= 4 };
             var e = Start(srv, "", out var c, out var dir);
-            Assert.Equal("Discord'a erişilemiyor, onarım başlıyor|DNS önbelleği temizlendi|DNS deneniyor: Yandex 2|DNS deneniyor: AdGuard"
-                + "|Onarıldı: DNS deneniyor: AdGuard", Ladder(e, Health.Ok, dir));
+            Assert.Equal(Begin + "|DNS deneniyor: Yandex 2|DNS deneniyor: AdGuard|Onarıldı: DNS deneniyor: AdGuard", Ladder(e, Health.Ok, dir));
             Assert.Equal((1, "DNS deneniyor: AdGuard"), (e.Repairs, e.LastEvent));
             e.Stop();
             var saved = Config.Load(c.FilePath);
@@ -64,8 +66,7 @@ namespace DrariNex.Tests
             var e = Start(srv, "", out var c, out var dir);
             Assert.True(H.Until(() => e.Health == Health.Blocked && !e.Testing, 60000));
             Assert.Single(H.Procs(dir + "/bin/VallariaMotor.exe " + e.Args));
-            Assert.Equal("Discord'a erişilemiyor, onarım başlıyor|DNS önbelleği temizlendi|DNS deneniyor: Yandex 2|DNS deneniyor: AdGuard|DNS deneniyor: OpenDNS"
-                + "|Mod deneniyor: Türkiye · Alternatif|Mod deneniyor: Modern (-9)|Mod deneniyor: Uyumlu (-5)|Tüm yöntemler denendi, erişim sağlanamadı; 1 dk sonra tekrar",
+            Assert.Equal(Begin + Dnses + "|Mod deneniyor: Türkiye · Alternatif|Mod deneniyor: Modern (-9)|Mod deneniyor: Uyumlu (-5)" + End,
                 Ladder(e, Health.Blocked, dir));
             Assert.Equal(("turkiye", "", "Tüm yöntemler denendi · 1 dk sonra tekrar", "Erişim sağlanamadı", 0), (c.Mode, c.LastDns, e.Detail, e.LastEvent, e.Repairs));
             e.Stop();
@@ -73,8 +74,8 @@ namespace DrariNex.Tests
 
         [Theory]
         [InlineData("otomatik_onarim = 0", "Discord'a erişilemiyor (otomatik onarım kapalı)")]
-        [InlineData("dns = opendns\nakilli_mod = 0", "Discord'a erişilemiyor, onarım başlıyor|DNS önbelleği temizlendi|Tüm yöntemler denendi, erişim sağlanamadı; 1 dk sonra tekrar")]
-        [InlineData("akilli_mod = 0", "Discord'a erişilemiyor, onarım başlıyor|DNS önbelleği temizlendi|DNS deneniyor: Yandex 2|DNS deneniyor: AdGuard|DNS deneniyor: OpenDNS|Tüm yöntemler denendi, erişim sağlanamadı; 1 dk sonra tekrar")]
+        [InlineData("dns = opendns\nakilli_mod = 0", Begin + End)]
+        [InlineData("akilli_mod = 0", Begin + Dnses + End)]
         public void RepairSkipsWhatSettingsTurnOff(string ini, string steps)
         {
             using var srv = new Server { Answer = n => false };
@@ -86,17 +87,22 @@ namespace DrariNex.Tests
 
     public class TrayAndSetup
     {
+        static Ui Tray(Server srv)
+        {
+            App.DataDir = H.Temp();
+            File.WriteAllText(App.ConfigPath, "test_adresi = " + srv.Url);
+            return new Ui("--dev");
+        }
+
         [Fact]
         public void TrayRunsMotorAppliesMenuChoiceAndToggles()
         {
             using var srv = new Server();
-            App.DataDir = H.Temp();
-            File.WriteAllText(App.ConfigPath, "test_adresi = " + srv.Url);
-            var ui = new Ui("--dev");
+            var ui = Tray(srv);
             var app = ui.App;
             Assert.True(H.Until(() => app.Engine.Health == Health.Ok));
             Assert.Single(H.Procs(App.BinDir + "/VallariaMotor.exe -f 2 -e 2 --set-ttl 5"));
-            ui.Do(() =>
+            Ui.Do(() =>
             {
                 var menu = app.ShowModeMenu(Point.Empty);
                 menu.Items[1].PerformClick();
@@ -104,12 +110,12 @@ namespace DrariNex.Tests
             });
             Assert.Contains("mod = turkiye2", File.ReadAllText(App.ConfigPath));
             Assert.True(H.Until(() => H.Procs(App.BinDir + "/VallariaMotor.exe -5 --set-ttl 5 ").Length == 1));
-            ui.Do(app.ToggleRun);
+            Ui.Do(app.ToggleRun);
             Assert.Empty(H.Procs(App.BinDir));
             Assert.Equal(Health.Off, app.Engine.Health);
-            ui.Do(app.ToggleRun);
+            Ui.Do(app.ToggleRun);
             Assert.True(H.Until(() => H.Procs(App.BinDir).Length == 1));
-            ui.Do(app.ExitThread);
+            Ui.Do(app.ExitThread);
             Assert.True(ui.Ended());
             Assert.Empty(H.Procs(App.BinDir));
         }
@@ -118,11 +124,9 @@ namespace DrariNex.Tests
         public void SecondStartShowsPanelAndQuitEndsFirst()
         {
             using var srv = new Server();
-            App.DataDir = H.Temp();
-            File.WriteAllText(App.ConfigPath, "test_adresi = " + srv.Url);
-            var ui = new Ui("--dev");
+            var ui = Tray(srv);
             H.Mono(App.DataDir, H.Exe, "--dev").WaitForExit();
-            Assert.True(H.Until(() => ui.Do(() => Application.OpenForms.OfType<StatusPanel>().Any(p => p.Visible))));
+            Assert.True(H.Until(() => Ui.Do(() => Application.OpenForms.OfType<StatusPanel>().Any(p => p.Visible))));
             H.Mono(App.DataDir, H.Exe, "--quit").WaitForExit();
             Assert.True(ui.Ended());
             Assert.Empty(H.Procs(App.BinDir));

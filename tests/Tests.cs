@@ -21,7 +21,7 @@ namespace DrariNex.Tests
             using var srv = new Server { Status = "404 Not Found" };
             var dir = H.Temp();
             File.WriteAllText(Path.Combine(dir, "ayarlar.ini"), "test_adresi = " + srv.Url);
-            Assert.Equal(0, SelfTest.Run(dir));
+            Assert.Equal(0, Ui.Do(() => SelfTest.Run(dir)));
             var rep = File.ReadAllText(Path.Combine(dir, "rapor.txt"));
             Assert.Matches(@"Gömülü: payload/VallariaMotor\.exe \(\d+ bayt\)", rep);
             Assert.Matches("HTTPS " + Regex.Escape(srv.Url) + @": \d+ ms", rep);

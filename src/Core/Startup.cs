@@ -104,7 +104,6 @@ namespace DrariNex {
         const string PipeName = App.Name;
         readonly Mutex mutex;
         volatile bool closed;
-        NamedPipeServerStream server;
         public event Action<string> Received;
 
         Instance(Mutex m) {
@@ -141,7 +140,7 @@ namespace DrariNex {
         void Listen() {
             while (!closed) {
                 try {
-                    using (server = new NamedPipeServerStream(PipeName, PipeDirection.InOut)) {
+                    using (var server = new NamedPipeServerStream(PipeName, PipeDirection.InOut)) {
                         server.WaitForConnection();
                         string msg = new StreamReader(server).ReadLine();
                         server.WriteByte(1);
@@ -151,9 +150,10 @@ namespace DrariNex {
             }
         }
 
+        // Bekleyen boruyu başka iş parçacığından kapatmak Mono'da takılır: dinleyici bir bağlantıyla uyandırılır.
         public void Dispose() {
             closed = true;
-            try { server?.Dispose(); } catch {}
+            Send("");
             mutex.ReleaseMutex(); mutex.Dispose();
         }
     }
