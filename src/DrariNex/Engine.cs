@@ -58,7 +58,7 @@ internal sealed class Engine
 
     public string StateText => Health switch
     {
-        Health.Ok => Ms >= 0 ? $"Discord erişimi açık · {Ms} ms" : "Discord erişimi açık",
+        Health.Ok => $"Discord erişimi açık · {Ms} ms",
         Health.Repairing => "Onarılıyor…",
         Health.Blocked => "Discord'a erişilemiyor",
         _ => "Kapalı"
