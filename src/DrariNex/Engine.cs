@@ -114,8 +114,9 @@ internal sealed class Engine
             using var rs = asm.GetManifestResourceStream(name);
             using var ms = new MemoryStream();
             rs.CopyTo(ms);
+            var data = ms.ToArray();
             string path = Path.Combine(binDir, name.Substring(Payload.Length));
-            if (!File.Exists(path) || !File.ReadAllBytes(path).SequenceEqual(ms.ToArray())) File.WriteAllBytes(path, ms.ToArray());
+            if (!File.Exists(path) || !File.ReadAllBytes(path).SequenceEqual(data)) File.WriteAllBytes(path, data);
         }
     }
 
