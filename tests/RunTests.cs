@@ -72,6 +72,19 @@ namespace DrariNex.Tests
             e.Stop();
         }
 
+        [Fact]
+        public void RepairLeftByUsersChoiceKeepsIt()
+        {
+            using var srv = new Server { Answer = n => false };
+            var e = Start(srv, "dns = opendns\nakilli_mod = 0", out var c, out _);
+            Assert.True(H.Until(() => e.Detail == "DNS önbelleği temizlendi"));
+            c.Mode = "uyumlu";
+            e.Restart();
+            Assert.True(H.Until(() => e.Health == Health.Blocked && !e.Testing, 60000));
+            Assert.Equal("uyumlu", c.Mode);
+            e.Stop();
+        }
+
         [Theory]
         [InlineData("otomatik_onarim = 0", "Discord'a erişilemiyor (otomatik onarım kapalı)")]
         [InlineData("dns = opendns\nakilli_mod = 0", Begin + End)]
@@ -90,7 +103,7 @@ namespace DrariNex.Tests
         static Ui Tray(Server srv)
         {
             App.DataDir = H.Temp();
-            File.WriteAllText(App.ConfigPath, "test_adresi = " + srv.Url);
+            File.WriteAllText(App.ConfigPath, "son_dns =\ntest_adresi = " + srv.Url);
             return new Ui("--dev");
         }
 
@@ -104,11 +117,13 @@ namespace DrariNex.Tests
             Assert.Single(H.Procs(App.BinDir + "/VallariaMotor.exe -f 2 -e 2 --set-ttl 5"));
             Ui.Do(() =>
             {
+                app.Config.LastDns = "adguard";     // bir onarım denemesinin kaydedilmemiş seçimi
                 var menu = app.ShowModeMenu(Point.Empty);
                 menu.Items[1].PerformClick();
                 menu.Close();
             });
             Assert.Contains("mod = turkiye2", File.ReadAllText(App.ConfigPath));
+            Assert.DoesNotContain("son_dns = adguard", File.ReadAllText(App.ConfigPath));
             Assert.True(H.Until(() => H.Procs(App.BinDir + "/VallariaMotor.exe -5 --set-ttl 5 ").Length == 1));
             Ui.Do(app.ToggleRun);
             Assert.Empty(H.Procs(App.BinDir));

@@ -210,11 +210,11 @@ internal sealed class Engine
             apply();
             if (Step(gen, text)) return true;
         }
-        cfg.Mode = mode;
-        cfg.LastDns = lastDns;
         lock (gate)
         {
             if (gen != run) return true;
+            cfg.Mode = mode;
+            cfg.LastDns = lastDns;
             Launch();
         }
         Log.Write("Tüm yöntemler denendi, erişim sağlanamadı; 1 dk sonra tekrar");

@@ -141,6 +141,7 @@ internal sealed class TrayApp : ApplicationContext, IPanelHost
     // Mod ya da DNS seçimi kaydedilir ve motor yeni parametrelerle yeniden başlar.
     private void Choose(string key, Action set)
     {
+        Config.Reload();
         set();
         Save(key);
         Engine.Restart();
