@@ -73,12 +73,18 @@ namespace DrariNex.Tests
         }
 
         [Fact]
-        public void RepairLeftByUsersChoiceKeepsIt()
+        public void RepairLeftByStopOrUsersChoiceDropsItsTrials()
         {
             using var srv = new Server { Answer = n => false };
-            var e = Start(srv, "dns = opendns\nakilli_mod = 0", out var c, out _);
+            var e = Start(srv, "akilli_mod = 0\nson_dns =", out var c, out _);
+            Assert.True(H.Until(() => e.Detail.StartsWith("DNS deneniyor")));
+            e.Stop();
+            Assert.True(H.Until(() => !e.Testing));
+            Assert.Equal("", c.LastDns);
+            e.Start();
             Assert.True(H.Until(() => e.Detail == "DNS önbelleği temizlendi"));
             c.Mode = "uyumlu";
+            c.Save();
             e.Restart();
             Assert.True(H.Until(() => e.Health == Health.Blocked && !e.Testing, 60000));
             Assert.Equal("uyumlu", c.Mode);

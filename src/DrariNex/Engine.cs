@@ -212,7 +212,7 @@ internal sealed class Engine
         }
         lock (gate)
         {
-            if (gen != run) return true;
+            if (gen != run) { cfg.Reload(); return true; }   // kullanıcı durdurdu ya da yeni seçim yaptı: kayıtlı ayarlar geçerli
             cfg.Mode = mode;
             cfg.LastDns = lastDns;
             Launch();
