@@ -13,7 +13,7 @@ using System.Runtime.InteropServices;
 namespace DrariNex {
     static class Probe {
         static Probe() {
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             ServicePointManager.DnsRefreshTimeout = 0;
             ServicePointManager.Expect100Continue = false;
