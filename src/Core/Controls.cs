@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace DrariNex {
     // Koyu temalı form tabanı; kontroller elle çizilir.
     abstract class PaintedForm : Form {
-        protected readonly float s;
+        protected readonly float scale;
         protected string hoverId, downId;
         protected const TextFormatFlags BaseFlags = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
 
@@ -22,9 +22,9 @@ namespace DrariNex {
             ForeColor = Theme.Text;
             KeyPreview = true;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            using (var gg = Graphics.FromHwnd(IntPtr.Zero)) s = gg.DpiX / 96f;
+            using (var g = Graphics.FromHwnd(IntPtr.Zero)) scale = g.DpiX / 96f;
         }
-        protected int S(float v) { return (int)Math.Round(v * s); }
+        protected int S(float v) { return (int)Math.Round(v * scale); }
         protected virtual bool Draggable { get { return false; } }
 
         protected int Measure(int width) {
@@ -88,12 +88,12 @@ namespace DrariNex {
         protected sealed class Hot { public Rectangle R; public string Id; public Action<Rectangle> Click; }
 
         protected static void Txt(Graphics g, string t, Font f, Rectangle r, Color c, TextFormatFlags extra = TextFormatFlags.Default) {
-            TextRenderer.DrawText(g, t ?? "", f, r, c, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | extra);
+            TextRenderer.DrawText(g, t ?? "", f, r, c, BaseFlags | extra);
         }
         protected static int Wrap(Graphics g, string t, Font f, Rectangle r, Color c) {
-            var glyph = TextRenderer.MeasureText(g, t ?? "", f, new Size(r.Width, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
-            TextRenderer.DrawText(g, t ?? "", f, new Rectangle(r.X, r.Y, r.Width, glyph.Height), c, TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
-            return glyph.Height;
+            var size = TextRenderer.MeasureText(g, t ?? "", f, new Size(r.Width, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+            TextRenderer.DrawText(g, t ?? "", f, new Rectangle(r.X, r.Y, r.Width, size.Height), c, TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+            return size.Height;
         }
         protected static int TextWidth(Graphics g, string t, Font f) {
             return TextRenderer.MeasureText(g, t ?? "", f, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
@@ -114,11 +114,11 @@ namespace DrariNex {
             g.SmoothingMode = SmoothingMode.AntiAlias;
             Theme.FillRound(g, r, S(9), bg);
             if (primary && enabled) {
-                var hm = g.TextRenderingHint;
+                var hint = g.TextRenderingHint;
                 g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
                 using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
                 using (var b = new SolidBrush(fg)) g.DrawString(text, Theme.FBodyBold, b, r, sf);
-                g.TextRenderingHint = hm;
+                g.TextRenderingHint = hint;
             } else {
                 Txt(g, text, Theme.FBodyBold, r, fg, TextFormatFlags.HorizontalCenter);
             }
