@@ -99,7 +99,7 @@ namespace DrariNex {
             return TextRenderer.MeasureText(g, t ?? "", f, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
         }
 
-        protected void Btn(Graphics g, Rectangle r, string text, bool primary, string id, Action<Rectangle> click, bool enabled = true, bool danger = false, bool mayDrag = false) {
+        protected void Btn(Graphics g, Rectangle r, string text, bool primary, string id, Action<Rectangle> click, bool enabled = true, bool danger = false) {
             bool hot = enabled && IsHover(id), down = enabled && IsDown(id);
             Color bg, fg;
             if (!enabled) { bg = Theme.Surface; fg = Theme.Faint; }

@@ -104,13 +104,13 @@ internal sealed class DarkDialog : PaintedForm
         int bh2 = S(36);
         int bw1 = System.Math.Max(S(116), TextWidth(g, primary, Theme.FBodyBold) + S(36));
         var r1 = new Rectangle(w - pad - bw1, y, bw1, bh2);
-        Btn(g, r1, primary, true, "ok", r => { ok = true; Close(); }, mayDrag: true, danger: danger);
+        Btn(g, r1, primary, true, "ok", r => { ok = true; Close(); }, danger: danger);
 
         if (secondary != null)
         {
             int bw2 = System.Math.Max(S(96), TextWidth(g, secondary, Theme.FBodyBold) + S(36));
             var r2 = new Rectangle(r1.X - S(8) - bw2, y, bw2, bh2);
-            Btn(g, r2, secondary, false, "cancel", r => { Close(); }, mayDrag: true, danger: false);
+            Btn(g, r2, secondary, false, "cancel", r => Close());
         }
         y += bh2 + S(22);
 
