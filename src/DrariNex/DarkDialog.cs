@@ -76,19 +76,19 @@ internal sealed class DarkDialog : PaintedForm
         int tx = (int)mark.Right + S(14), tw = w - tx - pad;
 
         Txt(g, title, Theme.FHero, new Rectangle(tx, top - S(3), tw, S(28)), Theme.Text, TextFormatFlags.Default);
-        int sw = Wrap(g, sub, Theme.FBody, new Rectangle(tx, top + S(27), tw, 0), Theme.Muted);
-        int y = System.Math.Max((int)mark.Bottom, top + S(27) + sw) + S(20);
+        int subHeight = Wrap(g, sub, Theme.FBody, new Rectangle(tx, top + S(27), tw, 0), Theme.Muted);
+        int y = System.Math.Max((int)mark.Bottom, top + S(27) + subHeight) + S(20);
 
         if (bullets != null && bullets.Length > 0)
         {
             int ix = pad + S(16), iw = w - 2 * pad - S(16) - S(42);
             int boxTop = y, by = y + S(14);
-            int bh = S(14);
+            int boxHeight = S(14);
             foreach (string b in bullets)
-                bh += TextRenderer.MeasureText(g, b.TrimStart('!'), Theme.FBody, new Size(iw, int.MaxValue),
+                boxHeight += TextRenderer.MeasureText(g, b.TrimStart('!'), Theme.FBody, new Size(iw, int.MaxValue),
                     TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak).Height + S(10);
-            bh += S(4);
-            Theme.FillRound(g, new Rectangle(pad, boxTop, w - 2 * pad, bh), S(12), Theme.Surface);
+            boxHeight += S(4);
+            Theme.FillRound(g, new Rectangle(pad, boxTop, w - 2 * pad, boxHeight), S(12), Theme.Surface);
 
             foreach (string raw in bullets)
             {
@@ -98,21 +98,21 @@ internal sealed class DarkDialog : PaintedForm
                     new Rectangle(ix, by, S(18), S(20)), info ? Theme.Muted : Theme.Yellow, TextFormatFlags.Default);
                 by += Wrap(g, b, Theme.FBody, new Rectangle(ix + S(26), by + S(1), iw, 0), info ? Theme.Muted : Theme.Text) + S(10);
             }
-            y = boxTop + bh + S(20);
+            y = boxTop + boxHeight + S(20);
         }
 
-        int bh2 = S(36);
+        int buttonHeight = S(36);
         int bw1 = System.Math.Max(S(116), TextWidth(g, primary, Theme.FBodyBold) + S(36));
-        var r1 = new Rectangle(w - pad - bw1, y, bw1, bh2);
+        var r1 = new Rectangle(w - pad - bw1, y, bw1, buttonHeight);
         Btn(g, r1, primary, true, "ok", r => { ok = true; Close(); }, danger: danger);
 
         if (secondary != null)
         {
             int bw2 = System.Math.Max(S(96), TextWidth(g, secondary, Theme.FBodyBold) + S(36));
-            var r2 = new Rectangle(r1.X - S(8) - bw2, y, bw2, bh2);
+            var r2 = new Rectangle(r1.X - S(8) - bw2, y, bw2, buttonHeight);
             Btn(g, r2, secondary, false, "cancel", r => Close());
         }
-        y += bh2 + S(22);
+        y += buttonHeight + S(22);
 
         if (!Native.Win11)
             using (var p = new Pen(Theme.Border))
