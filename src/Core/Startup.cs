@@ -6,7 +6,6 @@ using System.Linq;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace DrariNex {
     sealed class Options {
@@ -56,7 +55,7 @@ namespace DrariNex {
             App.Dev = opt.Dev;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
             if (opt.Uninstall) {
                 if (!App.IsAdmin) return Elevate(argv);

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Security.Principal;
 using System.Text;
 using System.Drawing;
 using System.Runtime.InteropServices;
