@@ -75,7 +75,7 @@ internal sealed class DarkDialog : PaintedForm
         Theme.DrawMark(g, mark, Theme.Accent, danger ? Theme.Bad : Theme.Yellow);
         int tx = (int)mark.Right + S(14), tw = w - tx - pad;
 
-        Txt(g, title, Theme.FHero, new Rectangle(tx, top - S(3), tw, S(28)), Theme.Text, TextFormatFlags.Default);
+        Txt(g, title, Theme.FHero, new Rectangle(tx, top - S(3), tw, S(28)), Theme.Text);
         int subHeight = Wrap(g, sub, Theme.FBody, new Rectangle(tx, top + S(27), tw, 0), Theme.Muted);
         int y = System.Math.Max((int)mark.Bottom, top + S(27) + subHeight) + S(20);
 
@@ -95,7 +95,7 @@ internal sealed class DarkDialog : PaintedForm
                 bool info = raw.StartsWith("!");
                 string b = raw.TrimStart('!');
                 Txt(g, info ? "\uE946" : "\uE73E", Theme.FIcon,
-                    new Rectangle(ix, by, S(18), S(20)), info ? Theme.Muted : Theme.Yellow, TextFormatFlags.Default);
+                    new Rectangle(ix, by, S(18), S(20)), info ? Theme.Muted : Theme.Yellow);
                 by += Wrap(g, b, Theme.FBody, new Rectangle(ix + S(26), by + S(1), iw, 0), info ? Theme.Muted : Theme.Text) + S(10);
             }
             y = boxTop + boxHeight + S(20);
